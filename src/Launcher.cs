@@ -36,6 +36,13 @@ public sealed class Launcher : Form
         // Closing is refused while Check runs, so a file swap is not interrupted midway.
         FormClosing += (sender, args) => { if (busy) args.Cancel = true; };
     }
+    [STAThread]
+    static void Main()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new Launcher());
+    }
     bool AppRunning()
     {
         // Any StavebnikApp process counts. STAVEBNIK processes count only when they are not this

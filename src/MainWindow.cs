@@ -23,7 +23,7 @@ internal sealed class MainWindow : Form
         browser.Dock = DockStyle.Fill;
         loading.Dock = DockStyle.Fill; loading.TextAlign = ContentAlignment.MiddleCenter;
         loading.Text = "Načítavam STAVEBNÍK…"; loading.Font = new Font("Segoe UI", 16);
-        Controls.Add(browser); Controls.Add(loading);
+        Controls.Add(loading); Controls.Add(browser);
         Shown += (s, ev) => InitializeBrowser();
         FormClosing += (s, ev) => closing = true;
         FormClosed += (s, ev) => browser.Dispose();

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+/// <summary>
+/// Runs a program's Main on a thread of its own. A timer made first ticks inside every message loop,
+/// modal boxes and dialogs included, and runs the steps in turn; a step returns false while it
+/// waits. Once all are done, or after 20 s, each tick closes the open forms until Main returns.
+/// </summary>
+static class Ui
+{
+    public static readonly string Index = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "aplikacia", "index.html");
+
+    public static bool Run(Type program, params Func<bool>[] steps)
+    {
+        int next = 0;
+        var deadline = DateTime.Now.AddSeconds(20);
+        Exception error = null;
+        // The mutex that Main holds ends with its thread.
+        var thread = new Thread(() =>
+        {
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    int step = next;
+                    if (step < steps.Length && DateTime.Now < deadline)
+                    {
+                        next = step + 1;
+                        if (!steps[step]()) next = step;
+                    }
+                    else foreach (var form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
+                };
+                timer.Start();
+                try { program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
+                catch (Exception e) { error = e; }
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (error != null) throw error;
+        return next == steps.Length;
+    }
+
+    public static Form Form(string typeName)
+    {
+        return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == typeName);
+    }
+
+    public static IEnumerable<Control> All(Control parent)
+    {
+        return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+    }
+
+    /// <summary>True when the form shows the text in a visible control that no sibling in front of it covers.</summary>
+    public static bool Shows(string typeName, string text)
+    {
+        var form = Form(typeName);
+        return form != null && All(form).Any(c => c.Visible && c.Text == text &&
+            c.Parent.Controls.Cast<Control>().TakeWhile(o => o != c).All(o => !o.Visible || !o.Bounds.IntersectsWith(c.Bounds)));
+    }
+
+    /// <summary>A step that waits for a message box, hands its text to seen and answers it.</summary>
+    public static Func<bool> Answer(DialogResult answer, Action<string> seen)
+    {
+        return () =>
+        {
+            var box = Form("MessageBoxForm");
+            if (box == null) return false;
+            seen((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+            box.DialogResult = answer;
+            return true;
+        };
+    }
+
+    /// <summary>Runs body with aplikacia/index.html holding html (none when null), then puts the shipped one back.</summary>
+    public static void WithIndex(string html, Action body)
+    {
+        byte[] shipped = File.ReadAllBytes(Index);
+        try
+        {
+            if (html == null) File.Delete(Index);
+            else File.WriteAllText(Index, html);
+            body();
+        }
+        finally { File.WriteAllBytes(Index, shipped); }
+    }
+}
