@@ -1,6 +1,7 @@
 // Stand-in for the WebView2 renderer (Microsoft.Web.WebView2), whose control needs the Edge
 // WebView2 Runtime and crashes under Mono. It holds only the members that MainWindow uses: pages
-// are read through the host-to-folder mapping, and the control shows each page's title and address.
+// are read through the host-to-folder mapping, and the control shows each page's title, address
+// and links; a click on a link asks the host what a browser would ask it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -126,8 +127,37 @@ namespace Microsoft.Web.WebView2.Core
             var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, AutoScroll = true };
             string title = Regex.Match(html, "<title>(.*?)</title>", RegexOptions.Singleline).Groups[1].Value;
             panel.Controls.Add(new Label { Text = title + " – " + page.AbsoluteUri, AutoSize = true });
+            foreach (Match a in Regex.Matches(html, @"<a\s([^>]*)>(.*?)</a>", RegexOptions.Singleline | RegexOptions.IgnoreCase))
+            {
+                string attributes = a.Groups[1].Value;
+                string target = new Uri(page, Regex.Match(attributes, "href=\"([^\"]*)\"").Groups[1].Value).AbsoluteUri;
+                var link = new LinkLabel { Text = a.Groups[2].Value, AutoSize = true };
+                link.LinkClicked += (s, e) => Click(target, Regex.IsMatch(attributes, @"(^|\s)download\b"), attributes.Contains("\"_blank\""));
+                panel.Controls.Add(link);
+            }
             view.Controls.Clear();
             view.Controls.Add(panel);
+        }
+
+        async void Click(string target, bool download, bool newWindow)
+        {
+            if (download)
+            {
+                string file = Find(target);
+                if (file == null) return;
+                string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                var starting = new CoreWebView2DownloadStartingEventArgs { ResultFilePath = Path.Combine(downloads, Path.GetFileName(file)) };
+                DownloadStarting?.Invoke(this, starting);
+                if (starting.Deferral != null) await starting.Deferral.Completed.Task;
+                if (!starting.Cancel) File.Copy(file, starting.ResultFilePath, true);
+            }
+            else if (newWindow)
+            {
+                var request = new CoreWebView2NewWindowRequestedEventArgs { Uri = target };
+                NewWindowRequested?.Invoke(this, request);
+                if (!request.Handled) Navigate(target);
+            }
+            else Navigate(target);
         }
     }
 }

@@ -9,7 +9,9 @@ using System.Windows.Forms;
 /// <summary>
 /// Runs a program's Main on a thread of its own. A timer made first ticks inside every message loop,
 /// modal boxes and dialogs included, and runs the steps in turn; a step returns false while it
-/// waits. Once all are done, or after 20 s, each tick closes the open forms until Main returns.
+/// waits, and none may block, as a tick does not start while another runs. Once all are done, or
+/// after 20 s, each tick closes the newest open form
+/// until Main returns.
 /// </summary>
 static class Ui
 {
@@ -27,13 +29,8 @@ static class Ui
             {
                 timer.Tick += (s, e) =>
                 {
-                    int step = next;
-                    if (step < steps.Length && DateTime.Now < deadline)
-                    {
-                        next = step + 1;
-                        if (!steps[step]()) next = step;
-                    }
-                    else foreach (var form in Application.OpenForms.Cast<Form>().Reverse().ToList()) form.Close();
+                    if (next < steps.Length && DateTime.Now < deadline) { if (steps[next]()) next++; }
+                    else if (Application.OpenForms.Count > 0) Application.OpenForms[Application.OpenForms.Count - 1].Close();
                 };
                 timer.Start();
                 try { program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
@@ -57,12 +54,17 @@ static class Ui
         return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
     }
 
-    /// <summary>True when the form shows the text in a visible control that no sibling in front of it covers.</summary>
+    /// <summary>True when the form shows the text in a visible control that nothing in front of it covers.</summary>
     public static bool Shows(string typeName, string text)
     {
         var form = Form(typeName);
-        return form != null && All(form).Any(c => c.Visible && c.Text == text &&
-            c.Parent.Controls.Cast<Control>().TakeWhile(o => o != c).All(o => !o.Visible || !o.Bounds.IntersectsWith(c.Bounds)));
+        return form != null && All(form).Any(c => c.Visible && c.Text == text && Uncovered(c));
+    }
+
+    static bool Uncovered(Control control)
+    {
+        return control.Parent == null || control.Parent.Controls.Cast<Control>().TakeWhile(o => o != control)
+            .All(o => !o.Visible || !o.Bounds.IntersectsWith(control.Bounds)) && Uncovered(control.Parent);
     }
 
     /// <summary>A step that waits for a message box, hands its text to seen and answers it.</summary>
