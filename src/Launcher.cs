@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 public sealed class Launcher : Form
 {
-    const string Server = "https://updates.example/pc/";
+    static readonly string Server = Environment.GetEnvironmentVariable("STAVEBNIK_SERVER") ?? "https://updates.example/pc/";
     readonly string folder;
     readonly Label status;
     readonly Button retry;

@@ -40,7 +40,7 @@ public class MainWindowTests
     public void HandsLinksAndNewWindowsThatLeaveTheAppToTheShell()
     {
         var seen = new List<string>();
-        Ui.WithIndex(Page("<a href=\"mailto:info@stavebnik.example\">pošta</a><a href=\"https://other.example/\">von</a>" +
+        Ui.WithIndex(Ui.Page("<a href=\"mailto:info@stavebnik.example\">pošta</a><a href=\"https://other.example/\">von</a>" +
                 "<a href=\"https://other.example/okno\" target=\"_blank\">okno</a>"),
             () => Assert.True(Ui.Run(App, Opened,
                 Click("pošta"), NoBox,
@@ -60,18 +60,13 @@ public class MainWindowTests
         File.WriteAllText(file, "plán");
         try
         {
-            Ui.WithIndex(Page("<a href=\"" + name + "\" download>plán</a>"), () => Assert.True(Ui.Run(App, Opened,
+            Ui.WithIndex(Ui.Page("<a href=\"" + name + "\" download>plán</a>"), () => Assert.True(Ui.Run(App, Opened,
                 Click("plán"), Save(name, null), Click("plán"), Save(name, chosen), () => File.Exists(chosen))));
         }
         finally { File.Delete(file); }
         Assert.False(File.Exists(offered));
         Assert.Equal("plán", File.ReadAllText(chosen));
         File.Delete(chosen);
-    }
-
-    static string Page(string links)
-    {
-        return "<!DOCTYPE html><html><head><title>STAVEBNÍK</title></head><body>" + links + "</body></html>";
     }
 
     static Func<bool> Click(string text)

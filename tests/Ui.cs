@@ -10,8 +10,7 @@ using System.Windows.Forms;
 /// Runs a program's Main on a thread of its own. A timer made first ticks inside every message loop,
 /// modal boxes and dialogs included, and runs the steps in turn; a step returns false while it
 /// waits, and none may block, as a tick does not start while another runs. Once all are done, or
-/// after 20 s, each tick closes the newest open form
-/// until Main returns.
+/// after 20 s, each tick closes the newest open form until Main returns.
 /// </summary>
 static class Ui
 {
@@ -25,6 +24,8 @@ static class Ui
         // The mutex that Main holds ends with its thread.
         var thread = new Thread(() =>
         {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(new ThreadContext());
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
             {
                 timer.Tick += (s, e) =>
@@ -80,6 +81,11 @@ static class Ui
         };
     }
 
+    public static string Page(string body)
+    {
+        return "<!DOCTYPE html><html><head><title>STAVEBNÍK</title></head><body>" + body + "</body></html>";
+    }
+
     /// <summary>Runs body with aplikacia/index.html holding html (none when null), then puts the shipped one back.</summary>
     public static void WithIndex(string html, Action body)
     {
@@ -92,4 +98,17 @@ static class Ui
         }
         finally { File.WriteAllBytes(Index, shipped); }
     }
+}
+
+/// <summary>
+/// Posts awaits back to the thread that made it. Mono's WindowsFormsSynchronizationContext posts to
+/// the first thread that used Windows Forms in the process, which has ended by the next run.
+/// </summary>
+sealed class ThreadContext : SynchronizationContext
+{
+    readonly Control target = new Control();
+
+    public ThreadContext() { target.CreateControl(); }
+
+    public override void Post(SendOrPostCallback callback, object state) { target.BeginInvoke(callback, state); }
 }
